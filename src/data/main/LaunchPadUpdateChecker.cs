@@ -1,0 +1,6 @@
+namespace DorlaNix.data.main
+{
+    internal class LaunchPadUpdateChecker
+    {
+    }
+}
