@@ -256,6 +256,11 @@ namespace DorlaNix
         {
             bool isBusy = ManifestManager.IsOperationRunning;
             bool hasDownloadTarget = !ConfigFileVariables.isInstalled || patchUpdatePending;
+
+            StartDownloadButton.IsEnabled = !isBusy && hasDownloadTarget;
+            PauseDownloadButton.IsEnabled = ManifestManager.CanPause;
+            ResumeDownloadButton.IsEnabled = ManifestManager.CanResume;
+            StopDownloadButton.IsEnabled = ManifestManager.CanStop;
         }
 
         /// <summary>
@@ -1020,6 +1025,7 @@ namespace DorlaNix
         private void ApplyPrimaryActionState(PrimaryActionState action)
         {
             currentPrimaryAction = action;
+            UpdateDownloadControlState();
 
             switch (action)
             {
@@ -1050,6 +1056,8 @@ namespace DorlaNix
         {
             ConfigManager.InitializeConfig();
             ConfigManager.LoadConfig();
+            CheckForLaunchPadUpdate();
+            LauncherUpdateCheck();
             this.soundsEnabled = ConfigFileVariables.soundsEnabled;
             VersionTextBlock.Text = ConfigFileVariables.launchPadVersion ?? "";
 
@@ -1116,14 +1124,20 @@ namespace DorlaNix
         public async void VerifyFiles()
         {
             enableButtons(false);
-            LauncherFrame.Navigate(settingsPage);
-            var progress = CreateLauncherProgress();
-            await ManifestManager.CheckAndUpdateFiles(progress, null);
-            patchUpdatePending = await ManifestManager.CheckPatchRequired(progress);
-            hasCheckedForPatchUpdate = true;
-            ConfigFileVariables.isInstalled = File.Exists(GetGameExecutablePath());
-            ConfigManager.SaveConfig();
-            enableButtons(true);
+            try
+            {
+                LauncherFrame.Navigate(settingsPage);
+                var progress = CreateLauncherProgress();
+                await ManifestManager.CheckAndUpdateFiles(progress, null);
+                patchUpdatePending = await ManifestManager.CheckPatchRequired(progress);
+                hasCheckedForPatchUpdate = true;
+                ConfigFileVariables.isInstalled = File.Exists(GetGameExecutablePath());
+                ConfigManager.SaveConfig();
+            }
+            finally
+            {
+                enableButtons(true);
+            }
             ApplyPrimaryActionState(patchUpdatePending ? PrimaryActionState.Update : ConfigFileVariables.isInstalled ? PrimaryActionState.Play : PrimaryActionState.Install);
         }
 

@@ -1,4 +1,3 @@
-using DorlaNix.data.launcher;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
