@@ -626,17 +626,18 @@ namespace DorlaNix
         private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
 
         /// <summary>
-        /// Pins both the minimum and maximum tracking size to the current Width and Height. Any
-        /// resize the system still attempts then snaps back to the same size, e.g. 1200 x 720 for
-        /// both limits.
+        /// Pins both the minimum and maximum tracking size to the current Width and Height, in
+        /// device pixels. Any resize the system still attempts then snaps back to the same size,
+        /// e.g. 1200 x 720 for both limits at 100% scaling, 1800 x 1080 at 150%.
         /// </summary>
         private IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             if (msg == WM_GETMINMAXINFO)
             {
                 var mmi = Marshal.PtrToStructure<MINMAXINFO>(lParam);
-                int width = (int)this.Width;
-                int height = (int)this.Height;
+                var dpi = VisualTreeHelper.GetDpi(this);
+                int width = (int)(this.Width * dpi.DpiScaleX);
+                int height = (int)(this.Height * dpi.DpiScaleY);
                 mmi.ptMinTrackSize.x = width;
                 mmi.ptMinTrackSize.y = height;
                 mmi.ptMaxTrackSize.x = width;
@@ -853,7 +854,7 @@ namespace DorlaNix
 
             if (File.Exists(exePath))
             {
-                var profProcess = new Process
+                using var profProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -1384,11 +1385,13 @@ namespace DorlaNix
                     gameProcess.StartInfo = startInfo;
                     gameProcess.EnableRaisingEvents = true;
                     gameProcess.Start();
+                    var stdOutTask = gameProcess.StandardOutput.ReadToEndAsync();
+                    var stdErrTask = gameProcess.StandardError.ReadToEndAsync();
 
                     // After 1.5 s, a client that has already exited is treated as a failed start
                     // and its output is shown. A client still running at that point is left alone,
                     // and disposing the Process object at the end of the using block does not end
-                    // it.
+                    // it; its output is still read to the end, so the pipes never fill or close.
                     await Task.Delay(1500);
 
                     if (gameProcess.HasExited)
@@ -1398,7 +1401,7 @@ namespace DorlaNix
 
                         try
                         {
-                            stdOut = await gameProcess.StandardOutput.ReadToEndAsync();
+                            stdOut = await stdOutTask;
                         }
                         catch
                         {
@@ -1406,7 +1409,7 @@ namespace DorlaNix
 
                         try
                         {
-                            stdErr = await gameProcess.StandardError.ReadToEndAsync();
+                            stdErr = await stdErrTask;
                         }
                         catch
                         {
@@ -1604,7 +1607,7 @@ namespace DorlaNix
             string userCfgPath = Path.Combine(ConfigFileVariables.InstallDirectory, "user.cfg");
             UserCfgSessionWriter.WriteLauncherSession(userCfgPath, session.Username, session.SessionId);
 
-            launchGame(exePath);
+            await launchGame(exePath);
         }
 
         /// <summary>

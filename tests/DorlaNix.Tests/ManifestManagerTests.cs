@@ -93,6 +93,18 @@ namespace DorlaNix.Tests
 
             await Assert.ThrowsAsync<HttpRequestException>(() => ManifestManager.RunPatchUpdate(new ProgressRecorder()));
             Assert.False(ConfigFileVariables.isInstalled);
+
+            var content = Bytes("outside");
+            using var outsideHost = Host(new Dictionary<string, byte[]>
+            {
+                ["manifest.json"] = Bytes(Manifest(Entry("../outside.dat", content, "outside.dat"))),
+                ["outside.dat"] = content
+            });
+            LauncherClientVariables.clientWebhostURL = outsideHost.Url;
+
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ManifestManager.CheckAndUpdateFiles(new ProgressRecorder()));
+            Assert.StartsWith("Manifest path is outside the install directory", refused.Message);
+            Assert.False(File.Exists(Path.Combine(Root, "outside.dat")));
         }
 
         [Fact]

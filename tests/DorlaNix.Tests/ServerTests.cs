@@ -50,6 +50,9 @@ namespace DorlaNix.Tests
             {
                 Assert.True(await LauncherUpdater.DownloadAndApplyUpdate(host.Url + "Launcher_Update.zip"));
                 Assert.Equal("launcher 2.0", File.ReadAllText(Path.Combine(target, "ElvanixLauncher.txt")));
+
+                using (new FileStream(Path.Combine(target, "ElvanixLauncher.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.False(await LauncherUpdater.DownloadAndApplyUpdate(host.Url + "Launcher_Update.zip"));
             }
             finally
             {

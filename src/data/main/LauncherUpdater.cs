@@ -160,16 +160,10 @@ namespace DorlaNix.data.main
                 var targetPath = Path.Combine(launchPadDir, relativePath);
                 var targetDir = Path.GetDirectoryName(targetPath);
 
-                try
-                {
-                    if (!Directory.Exists(targetDir))
-                        Directory.CreateDirectory(targetDir!);
+                if (!Directory.Exists(targetDir))
+                    Directory.CreateDirectory(targetDir!);
 
-                    File.Copy(file, targetPath, true);
-                }
-                catch (Exception)
-                {
-                }
+                File.Copy(file, targetPath, true);
             }
 
             try

@@ -319,7 +319,7 @@ namespace DorlaNix.data.main
             }
 
             await fileStream.FlushAsync(cancellationToken).ConfigureAwait(false);
-            currentTotalBytesDownloaded = totalDownloadedBeforeFile + totalBytes;
+            currentTotalBytesDownloaded = totalDownloadedBeforeFile + totalReadForFile;
             Report(progress, $"Downloaded: {displayName}", totalBytes, 0, "Downloaded", currentTotalBytesToDownload, currentTotalBytesDownloaded, CalculateSpeedBytesPerSecond(), true);
         }
 
@@ -418,7 +418,12 @@ namespace DorlaNix.data.main
 
         private static string BuildLocalPath(ManifestFile file)
         {
-            return Path.Combine(ConfigFileVariables.InstallDirectory, file.Path);
+            var installDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(ConfigFileVariables.InstallDirectory)) + Path.DirectorySeparatorChar;
+            var localPath = Path.GetFullPath(Path.Combine(installDirectory, file.Path));
+            if (!localPath.StartsWith(installDirectory, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"Manifest path is outside the install directory: {file.Path}");
+
+            return localPath;
         }
 
         private static string BuildDownloadUrl(ManifestFile file)

@@ -247,12 +247,12 @@ namespace DorlaNix.data.pages {
         private static string ClassifyCommit(string title, string fullMessage) {
             string combined = (SafeText(title) + " " + SafeText(fullMessage)).ToLowerInvariant();
 
-            if (combined.Contains("fix") || combined.Contains("bug") || combined.Contains("repair") || combined.Contains("correct")) {
-                return "Fix";
-            }
-
             if (combined.StartsWith("merge") || combined.Contains("merge branch") || combined.Contains("pull request")) {
                 return "Merge";
+            }
+
+            if (combined.Contains("fix") || combined.Contains("bug") || combined.Contains("repair") || combined.Contains("correct")) {
+                return "Fix";
             }
 
             if (combined.Contains("add") || combined.Contains("implement") || combined.Contains("create") || combined.Contains("new feature") || combined.Contains("feat:")) {

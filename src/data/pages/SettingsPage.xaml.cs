@@ -170,7 +170,7 @@ public partial class SettingsPage : Page
 
         if (File.Exists(setupPath))
         {
-            Process startClient = new Process
+            using Process startClient = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
