@@ -182,7 +182,7 @@ namespace DorlaNix
             trayIcon.ContextMenuStrip.Items.Add("Exit", null, (s, e) => { ExitApp(); });
         }
 
-        public void setHeadererText(string headertext, string subheadertext)
+        public void setHeaderText(string headertext, string subheadertext)
         {
             PortalHeader.Text = headertext;
             PortalSubHeader.Text = subheadertext;
@@ -805,13 +805,13 @@ namespace DorlaNix
         private void SettingsPage_Click(object sender, RoutedEventArgs e)
         {
             LauncherFrame.Navigate(settingsPage);
-            setHeadererText("Client Settings", "View and edit client settings here.");
+            setHeaderText("Client Settings", "View and edit client settings here.");
         }
 
         private void NewsPage_Click(object sender, RoutedEventArgs e)
         {
             LauncherFrame.Navigate(ContentHandler.NewsPageREF);
-            setHeadererText("News & Updates", "Latest project updates, patch notes, and announcements.");
+            setHeaderText("News & Updates", "Latest project updates, patch notes, and announcements.");
         }
 
         /// <summary>
@@ -845,7 +845,7 @@ namespace DorlaNix
 
             await profilePage.RefreshPageAsync();
             LauncherFrame.Navigate(profilePage);
-            setHeadererText("Player Profile", "View player account status and stationID here.");
+            setHeaderText("Player Profile", "View player account status and stationID here.");
         }
 
         private void OpenProfCalc_Click(object sender, RoutedEventArgs e)

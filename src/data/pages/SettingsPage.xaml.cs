@@ -36,7 +36,7 @@ public partial class SettingsPage : Page
     {
         if (ContentHandler.mainWindow != null && ContentHandler.mainWindow.PortalHeader != null)
         {
-            ContentHandler.mainWindow.setHeadererText("Client Settings", "Change game client settings here.");
+            ContentHandler.mainWindow.setHeaderText("Client Settings", "Change game client settings here.");
         }
 
         ApplyCurrentSettingsState();
