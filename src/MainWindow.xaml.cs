@@ -1278,7 +1278,7 @@ namespace DorlaNix
             {
                 var runtimeConfig = await LoadRuntimeLaunchConfigAsync();
 
-                var sessionEnvelope = await launcherApiService.GetGameSessionFromBotAsync();
+                var sessionEnvelope = await launcherApiService.GetGameSessionAsync();
                 if (!sessionEnvelope.Success || sessionEnvelope.Data == null)
                 {
                     MessageBox.Show(
@@ -1595,7 +1595,7 @@ namespace DorlaNix
             if (!LauncherSession.IsLoggedIn)
                 throw new InvalidOperationException("You must be logged into the launcher first.");
 
-            var sessionEnvelope = await launcherApiService.GetGameSessionFromBotAsync();
+            var sessionEnvelope = await launcherApiService.GetGameSessionAsync();
             if (!sessionEnvelope.Success || sessionEnvelope.Data == null)
                 throw new InvalidOperationException(string.IsNullOrWhiteSpace(sessionEnvelope.Message) ? "Failed to create game session." : sessionEnvelope.Message);
 
@@ -1739,11 +1739,11 @@ namespace DorlaNix
             var loader = new VariableLoaderService();
             await loader.LoadAndApplyConfigAsync();
 
-            string implConfigPath = System.IO.Path.Combine(ConfigFileVariables.InstallDirectory, "swgemu_login.cfg");
+            string loginConfigPath = System.IO.Path.Combine(ConfigFileVariables.InstallDirectory, "swgemu_login.cfg");
 
-            if (System.IO.File.Exists(implConfigPath))
+            if (System.IO.File.Exists(loginConfigPath))
             {
-                ConfigManager.UpdateLoginServerAddress(implConfigPath);
+                ConfigManager.UpdateLoginServerAddress(loginConfigPath);
             }
         }
     }

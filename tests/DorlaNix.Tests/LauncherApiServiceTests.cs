@@ -66,7 +66,7 @@ namespace DorlaNix.Tests
             var service = new LauncherApiService();
             await service.LoginAsync("kira", "secret", false);
 
-            var session = await service.GetGameSessionFromBotAsync();
+            var session = await service.GetGameSessionAsync();
 
             Assert.True(session.Success);
             Assert.Equal("s-9", session.Data.SessionId);

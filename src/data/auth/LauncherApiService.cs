@@ -69,7 +69,7 @@ namespace DorlaNix.data.auth
             File.Delete(TokenPath);
         }
 
-        public Task<LauncherApiResponse<GameSessionData>> GetGameSessionFromBotAsync()
+        public Task<LauncherApiResponse<GameSessionData>> GetGameSessionAsync()
         {
             return SendAsync<GameSessionData>(HttpMethod.Post, "/api/launcher/game-session");
         }
