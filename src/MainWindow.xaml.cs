@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Input;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -1475,7 +1476,7 @@ namespace DorlaNix
                 var root = JsonConvert.DeserializeObject<StaticConfigRoot>(json);
                 var variables = root?.LaunchPadVariables;
                 var variable = variables != null
-                ? System.Linq.Enumerable.FirstOrDefault(variables)
+                ? variables.FirstOrDefault()
                 : null;
 
                 if (variable != null)
@@ -1652,8 +1653,7 @@ namespace DorlaNix
             try
             {
                 await ManifestManager.CheckAndUpdateFiles(progress, launcherVM);
-                bool patchStillNeeded = await ManifestManager.CheckPatchRequired(progress);
-                patchUpdatePending = patchStillNeeded;
+                patchUpdatePending = await ManifestManager.CheckPatchRequired(progress);
                 hasCheckedForPatchUpdate = true;
             }
             finally

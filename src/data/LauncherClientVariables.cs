@@ -49,15 +49,15 @@ namespace DorlaNix.data {
 
                 if (rawConfig != null) {
                     // Select the first (or primary) variable object
-                    var config = rawConfig?.LaunchPadVariables?.FirstOrDefault();
+                    var config = rawConfig.LaunchPadVariables?.FirstOrDefault();
                     if (config != null) {
-                        LauncherClientVariables.discord = config?.discord;
-                        LauncherClientVariables.website = config?.website;
-                        LauncherClientVariables.serverAddress = config?.serverAddress;
+                        LauncherClientVariables.discord = config.discord;
+                        LauncherClientVariables.website = config.website;
+                        LauncherClientVariables.serverAddress = config.serverAddress;
                         LauncherClientVariables.serverPort = config.serverPort;
                         LauncherClientVariables.serverPingPort = config.serverPingPort;
-                        LauncherClientVariables.clientWebhostURL = config?.clientWebhostURL;
-                        LauncherClientVariables.launcherWebhostURL = config?.launcherWebhostURL;
+                        LauncherClientVariables.clientWebhostURL = config.clientWebhostURL;
+                        LauncherClientVariables.launcherWebhostURL = config.launcherWebhostURL;
                     }
                 }
             } catch (Exception) {}

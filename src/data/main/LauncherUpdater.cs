@@ -112,9 +112,8 @@ namespace DorlaNix.data.main
                     await ApplyUpdate(extractPath);
                     return true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
                     await Task.Delay(1500);
                 }
 

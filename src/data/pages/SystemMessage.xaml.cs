@@ -103,8 +103,7 @@ namespace DorlaNix.data.pages
             {
                 DisposeHoverAudio();
 
-                var audio = DorlaNix.Properties.Resources.ui_rollover;
-                var memoryStream = new System.IO.MemoryStream(audio);
+                var memoryStream = new System.IO.MemoryStream(DorlaNix.Properties.Resources.ui_rollover);
 
                 waveReader = new WaveFileReader(memoryStream);
                 volumeStream = new WaveChannel32(waveReader);
