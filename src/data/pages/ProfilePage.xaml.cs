@@ -8,7 +8,7 @@ using System.Windows.Media;
 namespace DorlaNix.data.pages
 {
     /// <summary>
-    /// Interaction logic for ProfilesPage.xaml
+    /// Interaction logic for ProfilePage.xaml
     /// </summary>
     public partial class ProfilePage : Page
     {
